@@ -280,7 +280,7 @@ namespace DynamicLongerDays
                     var rating = MoonDifficulty.Rate(level, Cfg);
                     _morningSpeed = rating.MorningSpeed;
                     DiagnosticsTelemetry.MoonScore = float.IsNaN(rating.Score) ? -1f : rating.Score;
-                    string why = rating.Source == MoonDifficulty.Source.Difficulty
+                    string why = rating.Source == MoonDifficulty.Source.Rated
                         ? $"difficulty {rating.Score:0.0}" : rating.Note;
                     if (rating.Source == MoonDifficulty.Source.Unknown)
                         Plugin.Log.LogInfo($"{level?.PlanetName}: {why}. Morning speed {_morningSpeed:0.00}x (can be set with MorningSpeedOverrides).");
