@@ -126,6 +126,22 @@ namespace Tests
             Frames(1);
         }
 
+        /// <summary>Moves the clock to the given hour and returns the speed the plugin then aims for.</summary>
+        public static float At(float hour)
+        {
+            Day.normalizedTimeOfDay = (hour - 6f) / Day.numberOfHours;
+            Frames(3);
+            return DiagnosticsTelemetry.Target;
+        }
+
+        /// <summary>Ends the day in orbit and lands again at the given hour.</summary>
+        public static void NextDay(float hour = 7f)
+        {
+            Round.inShipPhase = true;
+            Frames(1);
+            Land(hour);
+        }
+
         public static void Frames(int count)
         {
             for (int i = 0; i < count; i++) EngineHost.RunFrame(Dt);
