@@ -72,6 +72,8 @@ namespace DynamicLongerDays
                 DiagnosticsTelemetry.Active = Net.HostSpeedFresh;
                 DiagnosticsTelemetry.FromHost = true;
                 DiagnosticsTelemetry.Speed = Applied;
+                // Net.Update reads the clock hour to warn when a running day gets no host speed.
+                DiagnosticsTelemetry.ClockHour = 6f + tod.normalizedTimeOfDay * tod.numberOfHours;
                 return;
             }
 

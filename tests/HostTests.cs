@@ -78,6 +78,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ClientWarnsOnceWhenTheHostSendsNoSpeed()
+        {
+            Client();
+            // A client that never hosted has no clock hour of its own.
+            DiagnosticsTelemetry.ClockHour = 0f;
+            Game.Land();
+            Game.Frames(20);
+            Assert.Equal(1, Game.Count("No time speed received from the host"));
+        }
+
+        [Fact]
         public void LongerDaysTimeAndClockPatchesAreRemovedAndOthersKept()
         {
             var moveTime = Harmony.GetPatchInfo(AccessTools.Method(typeof(TimeOfDay), "MoveTimeOfDay"));
