@@ -64,7 +64,7 @@ namespace DynamicLongerDays
             int removed = 0;
             var targets = new (Type type, string method)[]
             {
-                (typeof(TimeOfDay), "MoveTimeOfDay"),
+                (typeof(TimeOfDay), "MoveGlobalTime"),
                 (typeof(HUDManager), "SetClock")
             };
             foreach (var (type, method) in targets)

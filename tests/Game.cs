@@ -35,7 +35,7 @@ namespace Tests
 
             Chainloader.PluginInfos[LongerDaysGuid] = new PluginInfo();
             var noop = new HarmonyMethod(typeof(Loader), nameof(Noop));
-            new Harmony(LongerDaysGuid).Patch(AccessTools.Method(typeof(TimeOfDay), "MoveTimeOfDay"), postfix: noop);
+            new Harmony(LongerDaysGuid).Patch(AccessTools.Method(typeof(TimeOfDay), "MoveGlobalTime"), postfix: noop);
             new Harmony(LongerDaysGuid).Patch(AccessTools.Method(typeof(HUDManager), "SetClock"), postfix: noop);
             new Harmony(OtherGuid).Patch(AccessTools.Method(typeof(HUDManager), "SetClock"), postfix: noop);
 

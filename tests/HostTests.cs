@@ -91,9 +91,10 @@ namespace Tests
         [Fact]
         public void LongerDaysTimeAndClockPatchesAreRemovedAndOthersKept()
         {
-            var moveTime = Harmony.GetPatchInfo(AccessTools.Method(typeof(TimeOfDay), "MoveTimeOfDay"));
+            var moveTime = Harmony.GetPatchInfo(AccessTools.Method(typeof(TimeOfDay), "MoveGlobalTime"));
             var setClock = Harmony.GetPatchInfo(AccessTools.Method(typeof(HUDManager), "SetClock"));
             Assert.DoesNotContain(Loader.LongerDaysGuid, moveTime.Owners);
+            Assert.Contains(Plugin.Guid, moveTime.Owners);
             Assert.DoesNotContain(Loader.LongerDaysGuid, setClock.Owners);
             Assert.Contains(Loader.OtherGuid, setClock.Owners);
             Assert.Contains(Plugin.Guid, setClock.Owners);
