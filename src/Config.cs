@@ -166,10 +166,9 @@ namespace DynamicLongerDays
                 // linger in the file forever after being migrated.
                 string Take(string section, string key)
                 {
-                    var key2 = new ConfigDefinition(section, key);
-                    string value;
-                    if (!orphans.TryGetValue(key2, out value)) return null;
-                    orphans.Remove(key2);
+                    var definition = new ConfigDefinition(section, key);
+                    if (!orphans.TryGetValue(definition, out string value)) return null;
+                    orphans.Remove(definition);
                     changed = true;
                     return value;
                 }
