@@ -119,10 +119,9 @@ namespace DynamicLongerDays
             DeadThisRound.Clear();
             _maxPlayersThisRound = 0;
             _morningSpeed = -1f;
-            TimeOfDay tod;
             // The host seeds the smoothed speed with the first target, so a day opens at its
             // target speed instead of gliding from 1.
-            if (Net.IsAuthority && DayRunning(out tod)) { Evaluate(tod); _smoothed = DiagnosticsTelemetry.Target; }
+            if (Net.IsAuthority && DayRunning(out var tod)) { Evaluate(tod); _smoothed = DiagnosticsTelemetry.Target; }
         }
 
         private static void EndDay()
@@ -231,13 +230,13 @@ namespace DynamicLongerDays
         {
             var sor = StartOfRound.Instance;
             if (sor == null || sor.allPlayerScripts == null) return 0f;
-            int alive = 0;
+            int crew = 0;
             foreach (var p in sor.allPlayerScripts)
             {
                 // Dead players still count toward crew size; only slots that are neither
                 // controlled nor dead are skipped.
                 if (p == null || (!p.isPlayerControlled && !p.isPlayerDead)) continue;   // unused player slot
-                alive++;
+                crew++;
                 // Ids stay in the set after death, so a body cleared later still counts unless the
                 // player is seen alive and revives remove the penalty.
                 if (p.isPlayerDead) DeadThisRound.Add(p.playerClientId);
@@ -245,7 +244,7 @@ namespace DynamicLongerDays
             }
             // The crew size is the round's high-water mark, so players who leave do not shrink the
             // divisor. Example: 2 dead of 4 with a 0.5 max slowdown gives -0.25.
-            _maxPlayersThisRound = Math.Max(_maxPlayersThisRound, alive);
+            _maxPlayersThisRound = Math.Max(_maxPlayersThisRound, crew);
             int players = Math.Max(1, _maxPlayersThisRound);
             DiagnosticsTelemetry.Players = players;
             DiagnosticsTelemetry.DeadPlayers = DeadThisRound.Count;
