@@ -185,17 +185,17 @@ namespace DynamicLongerDays
             IEnumerable<string> lines = root.levels
                 .Where(l => l != null && l.planetHasTime && l.spawnEnemiesAndScrap)
                 .Select(l => new { Lvl = l, Rating = Rate(l, cfg) })
-                .OrderBy(x => float.IsNaN(x.Rating.Score) ? float.MaxValue : x.Rating.Score, Comparer<float>.Default)
+                .OrderBy(x => float.IsNaN(x.Rating.Score) ? float.MaxValue : x.Rating.Score)
                 .Select(x =>
                 {
                     var l = x.Lvl;
-                    string inside  = string.Format("inside {0} x {1:0.00}, outside {2} x {3:0.00}",
+                    string enemies = string.Format("inside {0} x {1:0.00}, outside {2} x {3:0.00}",
                         l.maxEnemyPowerCount,        AveragePower(l.Enemies).power,
                         l.maxOutsideEnemyPowerCount, AveragePower(l.OutsideEnemies).power);
                     string score   = x.Rating.Source == Source.Rated ? $"score {x.Rating.Score,6:0.0}" : "score    -  ";
                     string note    = x.Rating.Note != null ? "  [" + x.Rating.Note + "]" : "";
                     return $"  {CleanName(l.PlanetName),-22} {(IsVanilla(l) ? "vanilla" : "modded "),-8} " +
-                           $"{score}  ({inside})  -> morning {x.Rating.MorningSpeed:0.00}x{note}";
+                           $"{score}  ({enemies})  -> morning {x.Rating.MorningSpeed:0.00}x{note}";
                 });
 
             Plugin.Log.LogInfo("Moon difficulty (used for the morning speed). Moons' enemy lists can still change when landing, so the speed actually used is worked out again at the start of each day:\n" + string.Join("\n", lines));
